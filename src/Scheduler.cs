@@ -44,7 +44,7 @@ namespace ZalveZa
         private static readonly MethodInfo SendZDOsMethod = ResolveSendZDOs();
 
         private static readonly HarmonyLib.FastInvokeHandler SendZDOsInvoke =
-            SendZDOsMethod != null ? MethodInvoker.GetHandler(SendZDOsMethod, false) : null;
+            SendZDOsMethod != null ? HarmonyLib.MethodInvoker.GetHandler(SendZDOsMethod, false) : null;
 
         /// <summary>
         /// Matched by name, return type and both parameter types, so overloads of SendZDOs with
