@@ -88,28 +88,31 @@ namespace ZalveZa
             // The plugin Guid doubles as the Harmony id, which keeps these patches apart from
             // other mods' patches.
             var harmony = new Harmony(Guid);
+            // Kept apart from the config entries so a failure in this session is not saved to the
+            // user's config file and the feature runs again once the cause is fixed.
+            bool scheduler = FairScheduler.Value, steam = TuneSteam.Value;
             // Each patch is applied on its own, so one failed target leaves the other features
             // running.
             if (!TryPatch(harmony, typeof(Patch_SendZDOToPeers2), "ZDOMan.SendZDOToPeers2"))
             {
                 // Off, so the log does not report a scheduler that never runs.
-                FairScheduler.Value = false;
+                scheduler = false;
             }
 
             if (!TryPatch(harmony, typeof(Patch_RegisterGlobalCallbacks), "ZSteamSocket.RegisterGlobalCallbacks"))
             {
                 // Turned off so the load message below does not report Steam tuning as requested
                 // when its hook never applied.
-                TuneSteam.Value = false;
+                steam = false;
             }
 
             TryPatch(harmony, typeof(Patch_ZDOMan_Ctor), "ZDOMan..ctor");
 
             // Checked after patching because the patch can apply while the reflection targets fail
-            // to resolve. Without this check, Tick would return false every frame.
-            if (FairScheduler.Value && !Scheduler.Ready)
+            // to resolve; Tick then hands every frame to the stock loop.
+            if (scheduler && !Scheduler.Ready)
             {
-                FairScheduler.Value = false;
+                scheduler = false;
                 Log.LogError("ZalveZa: could not resolve ZDOMan.SendZDOs; scheduler disabled.");
             }
 
@@ -117,8 +120,8 @@ namespace ZalveZa
             // TotalPassesPerSecond would be exceeded.
             Log.LogInfo(
                 $"ZalveZa {Version} loaded. Scheduler: " +
-                (FairScheduler.Value ? $"{SendInterval.Value}s/player, <={TotalPassesPerSecond.Value} passes/s total" : "off") +
-                ". Steam tuning: " + (TuneSteam.Value ? "requested" : "off") + ".");
+                (scheduler ? $"{SendInterval.Value}s/player, <={TotalPassesPerSecond.Value} passes/s total" : "off") +
+                ". Steam tuning: " + (steam ? "requested" : "off") + ".");
         }
 
         // A failed patch must disable that feature, not the plugin: an exception thrown out of Awake fails the whole mod.
