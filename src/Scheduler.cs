@@ -175,11 +175,10 @@ namespace ZalveZa
             if (_credit < 0f) _credit = 0f;
 
             // ---- service ----
-            int len = count;
             // Limits a frame to one visit per peer even when null entries are skipped, so no peer
             // is served twice in one frame.
             int visited = 0;
-            for (int served = 0; served < due && visited < len; served++)
+            for (int served = 0; served < due && visited < count; served++)
             {
                 // If the list shrank, the cursor wraps.
                 if (peers.Count == 0) break;
